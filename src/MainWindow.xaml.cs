@@ -306,12 +306,12 @@ namespace bririZa
                 }
                 else
                 {
-                    fonctions.AddToLog("Function setTareOfBalance => Port COM not open !", "");
+                    fonctions.AddToLog("Function setZeroOfBalance => Port COM not open !", "");
                 }
             }
             catch (Exception ex)
             {
-                fonctions.AddToLog("Function setTareOfBalance => " + ex.ToString(), "");
+                fonctions.AddToLog("Function setZeroOfBalance => " + ex.ToString(), "");
             }
         }
 
