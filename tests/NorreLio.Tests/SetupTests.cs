@@ -11,10 +11,10 @@ namespace NorreLio.Tests
     [Collection("fonctions")]
     public class SetupTests
     {
-        internal static void NewDatabase(string param_lib = "DISP_UNITE")
+        static void NewDatabase()
         {
             File.Delete(fonctions.GetSetupPath());
-            Assert.True(new setup(param_lib).CREATE_DB);
+            Assert.True(new setup("DISP_UNITE").CREATE_DB);
         }
 
         static List<string> Query(string sql, string param_lib)
