@@ -80,7 +80,7 @@ namespace bririZa
             bw.WorkerReportsProgress = true;
             bw.WorkerSupportsCancellation = true;
             // The gate must be open before the worker starts, otherwise the first WaitOne would
-            // block polling.
+            // hold polling back 2 s.
             _busy.Set();
 
             // Only one loop is attached: TCP when OPT_HTTP is "OUI", serial otherwise.
@@ -99,7 +99,13 @@ namespace bririZa
         {
             while (true)
             {
-                _busy.WaitOne();
+                // A tare or zero that was not sent, or got no reply within 2 s, no longer holds
+                // the polls back.
+                if (!_busy.WaitOne(2000))
+                {
+                    this.OnSetWeight = false;
+                    _busy.Set();
+                }
 
                 // Definition du port à utiliser
                 try
@@ -174,6 +180,10 @@ namespace bririZa
                         }
                         catch (Exception ex)
                         {
+                            // A socket whose connection failed or dropped can't connect again: the
+                            // next try uses a new one.
+                            sock.Close();
+                            sock = new Socket(ipAdd.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                         }
 
                         // Keeps showing "---" while the TCP connection is down; reconnect is
@@ -215,8 +225,8 @@ namespace bririZa
         private void setTareOfBalance()
         {
             this.OnSetWeight = true;
-            // Blocks the polling loop at WaitOne until Receive gets the scale's reply, so no
-            // weight request interleaves with the command.
+            // Blocks the polling loop at WaitOne until Receive gets the scale's reply, or for 2 s,
+            // so no weight request interleaves with the command.
             this._busy.Reset();
             try
             {
@@ -255,10 +265,11 @@ namespace bririZa
 
                 try
                 {
-                    // Replaces the socket created by askingHttpWeight when it is not connected;
-                    // the polling loop then uses the new one.
+                    // Closes and replaces the socket created by askingHttpWeight when it is not
+                    // connected; the polling loop then uses the new one.
                     if (!sock.Connected)
                     {
+                        sock.Close();
                         sock = new Socket(ipAdd.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                         sock.Connect(remoteEP);
                     }
@@ -272,7 +283,6 @@ namespace bririZa
                         sock.Send(data);
 
                         Thread.Sleep(250);
-                        this.OnSetWeight = false;
                     }
                 }
                 catch (Exception ex)
@@ -283,6 +293,11 @@ namespace bririZa
             catch (Exception ex)
             {
                 fonctions.AddToLog("Function setHttpTareOfBalance => " + ex.ToString(), "");
+            }
+            finally
+            {
+                // Also when the send failed or no manufacturer is set, so the polls go on.
+                this.OnSetWeight = false;
             }
         }
 
@@ -327,6 +342,7 @@ namespace bririZa
                 {
                     if (!sock.Connected)
                     {
+                        sock.Close();
                         sock = new Socket(ipAdd.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                         sock.Connect(remoteEP);
                     }
@@ -340,7 +356,6 @@ namespace bririZa
                         sock.Send(data);
 
                         Thread.Sleep(250);
-                        this.OnSetWeight = false;
                     }
                 }
                 catch (Exception ex)
@@ -351,6 +366,11 @@ namespace bririZa
             catch (Exception ex)
             {
                 fonctions.AddToLog("Function setHttpZeroOfBalance => " + ex.ToString(), "");
+            }
+            finally
+            {
+                // Also when the send failed or no manufacturer is set, so the polls go on.
+                this.OnSetWeight = false;
             }
         }
 

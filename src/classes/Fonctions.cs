@@ -51,6 +51,7 @@ namespace bririZa.classes {
             AddToLog("---------------------------------------------------------------");
             AddToLog("SauvegardeSetup");
             string resultat = "";
+            bool sauvegarde = true;
             try {
                 foreach(dynamic setup_line in input) {
                     setup newSetup = new setup();
@@ -62,15 +63,18 @@ namespace bririZa.classes {
                     newSetup.PARAM_VALEUR2 = setup_line.PARAM_VALEUR2;
 
                     resultat = newSetup.UpdateBase();
-                    if(resultat != "ok")
+                    if(resultat != "ok") {
                         fonctions.AddToLog("Erreur dans la fonction SauvegardeSetup : les données sont incorrectes.");
+                        sauvegarde = false;
+                    }
                     newSetup = null;
                 }
             }
             catch(Exception ex) {
                 fonctions.AddToLog("Erreur SauvegardeSetup => " + ex.Message);
+                sauvegarde = false;
             }
-            return true;
+            return sauvegarde;
         }
 
         public static bool TableAlreadyExists(String tableName) {
@@ -134,7 +138,7 @@ namespace bririZa.classes {
                 if(dataIn.ToUpper().Contains("KG"))
                     ctTmp = 5000;
 
-                double tmpValue = (double.Parse(cleandata) * ctTmp);
+                double tmpValue = (double.Parse(cleandata.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture) * ctTmp);
                 cleandData = Math.Round(tmpValue, 3) + " ct";
             }
             else {

@@ -118,6 +118,8 @@ namespace bririZa.classes
             command.ExecuteNonQuery();
             for (int i = 0; i <= everyField.Length - 1; i++)
             {
+                // CreateChamp replaces the command through ref, so the one before it is disposed here.
+                command.Dispose();
                 CreateChamp(ref m_dbConnection, ref command, everyField[i]);
             }
 
@@ -300,14 +302,14 @@ namespace bririZa.classes
             string ret = "ok";
             try
             {
-                SQLiteConnection m_dbConnection = new SQLiteConnection("Data Source=" + fonctions.GetSetupPath() + ";Version=3;");
+                using SQLiteConnection m_dbConnection = new SQLiteConnection("Data Source=" + fonctions.GetSetupPath() + ";Version=3;");
                 m_dbConnection.Open();
 
                 // Matching on ID means an instance whose lookup found nothing (ID 0) updates no
                 // row and still returns "ok".
                 string sql = "UPDATE parametres SET PARAM_LIB=@param_lib, PARAM_TYPE=@param_type, PARAM_DESC=@param_desc, VALEUR1=@valeur1, VALEUR2=@valeur2 where ID=@id";
 
-                SQLiteCommand command = new SQLiteCommand(sql, m_dbConnection);
+                using SQLiteCommand command = new SQLiteCommand(sql, m_dbConnection);
                 command.Parameters.Add(new SQLiteParameter("@param_lib", PARAM_LIB));
                 command.Parameters.Add(new SQLiteParameter("@param_type", PARAM_TYPE));
                 command.Parameters.Add(new SQLiteParameter("@param_desc", PARAM_DESC));
@@ -320,7 +322,6 @@ namespace bririZa.classes
             }
             catch (Exception ex)
             {
-                // When an exception occurs, the connection opened above is left without Close.
                 ret = ex.ToString();
             }
             return ret;

@@ -9,7 +9,7 @@ namespace NorreLio.Tests
     {
         public ScaleReplyTests()
         {
-            // The program's users run a French culture, in which CleanDataWeight's double.Parse reads a comma.
+            // The program's users run a French culture.
             CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
             fonctions.g_unite = "g";
         }
@@ -42,6 +42,9 @@ namespace NorreLio.Tests
             Assert.Equal("12.35 g", Read("S S     12.35 g\r\n", "Mettler SICS"));
             Assert.ThrowsAny<Exception>(() => Read("12.35\r\n", "Mettler SICS"));
             Assert.ThrowsAny<Exception>(() => Read("ERREUR\r\n", "Autre", true));
+            // A culture whose decimal separator is a point reads carats the same.
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            Assert.Equal("62.5 ct", Read("S S     12.5 g\r\n", "Mettler SICS", true));
         }
     }
 }
