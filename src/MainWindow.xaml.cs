@@ -129,8 +129,7 @@ namespace bririZa
                         if (this.manufacturer != null)
                         {
                             string cmd = this.manufacturer.GetPoids;
-                            var data = new byte[100];
-                            data = Encoding.ASCII.GetBytes(cmd);
+                            var data = Encoding.ASCII.GetBytes(cmd);
 
                             // No weight request is written while a command awaits its reply, so
                             // the next line read belongs to that command.
@@ -197,12 +196,11 @@ namespace bririZa
                     if (this.manufacturer != null)
                     {
                         string cmd = this.manufacturer.GetPoids;
-                        var data = new byte[100];
-                        data = Encoding.ASCII.GetBytes(cmd);
+                        var data = Encoding.ASCII.GetBytes(cmd);
 
                         if (!OnSetWeight)
                         {
-                            int bytesSent = sock.Send(data);
+                            sock.Send(data);
                             // One Receive per request: the reply is taken as whatever arrives in
                             // one read, up to 2048 bytes.
                             int bytes = sock.Receive(recieved_data);
@@ -235,8 +233,7 @@ namespace bririZa
                     if (this.manufacturer != null)
                     {
                         string cmd = this.manufacturer.SetTare;
-                        var data = new byte[100];
-                        data = Encoding.ASCII.GetBytes(cmd);
+                        var data = Encoding.ASCII.GetBytes(cmd);
                         this.serial.Write(data, 0, data.Length);
 
                         Thread.Sleep(250);
@@ -277,8 +274,7 @@ namespace bririZa
                     if (this.manufacturer != null)
                     {
                         string cmd = this.manufacturer.SetTare;
-                        var data = new byte[100];
-                        data = Encoding.ASCII.GetBytes(cmd);
+                        var data = Encoding.ASCII.GetBytes(cmd);
 
                         sock.Send(data);
 
@@ -312,8 +308,7 @@ namespace bririZa
                     if (this.manufacturer != null)
                     {
                         string cmd = this.manufacturer.SetZéro;
-                        var data = new byte[100];
-                        data = Encoding.ASCII.GetBytes(cmd);
+                        var data = Encoding.ASCII.GetBytes(cmd);
                         this.serial.Write(data, 0, data.Length);
 
                         Thread.Sleep(250);
@@ -350,8 +345,7 @@ namespace bririZa
                     if (this.manufacturer != null)
                     {
                         string cmd = this.manufacturer.SetZéro;
-                        var data = new byte[100];
-                        data = Encoding.ASCII.GetBytes(cmd);
+                        var data = Encoding.ASCII.GetBytes(cmd);
 
                         sock.Send(data);
 
@@ -397,13 +391,13 @@ namespace bririZa
                 {
                     // Parsing failures show "??" and log the raw line.
                     this.MiseAJourPoids("??");
-                    fonctions.AddToLog("Function Recieve => [" + recieved_data.ToString() + "] :: " + ex.ToString(), "");
+                    fonctions.AddToLog("Function Recieve => [" + recieved_data + "] :: " + ex.ToString(), "");
                 }
             }
             else
             {
                 // CR/LF are removed so the reply can be compared as plain text.
-                string etat = recieved_data.ToString().Replace('\n', ' ').Replace('\r', ' ').Trim();
+                string etat = recieved_data.Replace('\n', ' ').Replace('\r', ' ').Trim();
 
                 if (etat != "OK" && !etat.Contains("ERR0"))
                 {
@@ -433,12 +427,12 @@ namespace bririZa
                 catch (Exception ex)
                 {
                     this.MiseAJourPoids("??");
-                    fonctions.AddToLog("Function ReceiveHttp => [" + recieved_data.ToString() + "] :: " + ex.ToString(), "");
+                    fonctions.AddToLog("Function ReceiveHttp => [" + recieved_data + "] :: " + ex.ToString(), "");
                 }
             }
             else
             {
-                string etat = recieved_data.ToString().Replace('\n', ' ').Replace('\r', ' ').Trim();
+                string etat = recieved_data.Replace('\n', ' ').Replace('\r', ' ').Trim();
 
                 if (etat != "OK" && !etat.Contains("ERR0"))
                 {
