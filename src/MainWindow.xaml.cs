@@ -560,17 +560,17 @@ namespace bririZa
         {
             var portToUse = bririZa.classes.fonctions.GetPortComToUse();
             // Shows host:port when TCP is used, otherwise the COM port name.
-            string airportLocation = this.g_useHttp ? this.g_AdrHttp + ":" + this.g_TcpHttp : portToUse;
+            string connectionLabel = this.g_useHttp ? this.g_AdrHttp + ":" + this.g_TcpHttp : portToUse;
 
-            string constructorName = "";
+            string manufacturerName = "";
 
             if (this.manufacturer != null)
             {
-                constructorName = this.manufacturer.Name;
+                manufacturerName = this.manufacturer.Name;
             }
 
             // Example: "COM3, <name>, Carat : False".
-            lblCursorPosition.Text = airportLocation + ", " + constructorName + ", Carat : " + this.DisplayCarat;
+            lblCursorPosition.Text = connectionLabel + ", " + manufacturerName + ", Carat : " + this.DisplayCarat;
 
             if (value != "")
             {

@@ -86,8 +86,8 @@ namespace bririZa
             // after Close, so the new window takes this window's position.
             this.Close();
 
-            LicenceWindow ucw = new LicenceWindow(Left, Top);
-            ucw.ShowDialog();
+            LicenceWindow licenceWin = new LicenceWindow(Left, Top);
+            licenceWin.ShowDialog();
         }
     }
 }

@@ -134,11 +134,11 @@ namespace bririZa.classes {
                                 Trim();
 
             if(DisplayCarat) {
-                int ctTmp = 5;
+                int caratFactor = 5;
                 if(dataIn.ToUpper().Contains("KG"))
-                    ctTmp = 5000;
+                    caratFactor = 5000;
 
-                double tmpValue = (double.Parse(cleandata.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture) * ctTmp);
+                double tmpValue = (double.Parse(cleandata.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture) * caratFactor);
                 cleandData = Math.Round(tmpValue, 3) + " ct";
             }
             else {
@@ -190,11 +190,11 @@ namespace bririZa.classes {
                         break;
                     }
             }
-            string tamptata = "";
+            string resultat = "";
             foreach(string item in cleandData) {
-                tamptata += item;
+                resultat += item;
             }
-            return tamptata;
+            return resultat;
         }
 
         public static string GetPortComToUse() {
