@@ -37,10 +37,10 @@ namespace bririZa
       
             // Only the exact string "OUI" checks the box. Any other stored value, including "oui"
             // or an empty one, leaves it unchecked.
-            option1.IsChecked = OPT_DISP_UNITE == "OUI" ? true : false;
+            option1.IsChecked = OPT_DISP_UNITE == "OUI";
             displayUnite.Text = DISP_UNITE;
 
-            optHttp.IsChecked = OPT_HTTP == "OUI" ? true : false;
+            optHttp.IsChecked = OPT_HTTP == "OUI";
             adressIp.Text = HTTP_IP;
             tcpPort.Text = HTTP_PORT;
         }
